@@ -205,10 +205,10 @@ namespace AlgoMctSST25.AlgoSST25WF
 
       // Index 1 in PreRegionOperations; ConstructOperationQueue relies on this order (0 = ID
       // check, 1 = clear status).
-      PreRegionOperations.Add(new ClearStatusRegister(FpgaApiV04, Parameters, 0));
+      PreRegionOperations.Add(new AlgoSST25ClearStatusRegister(FpgaApiV04, Parameters, 0));
 
       // initialize the PostRun Operations
-      PostRegionOperations.Add(new StatusRegister(FpgaApiV04, Parameters, 0));			//******* THIS IS THE POST RUN CHECK FOR SUCCESSFUL PROGRAM by reading Status Register *****
+      PostRegionOperations.Add(new AlgoSST25StatusRegister(FpgaApiV04, Parameters, 0));			//******* THIS IS THE POST RUN CHECK FOR SUCCESSFUL PROGRAM by reading Status Register *****
 
       // initialize Erase operation
       EraseOperation = new AlgoSST25WFErase(FpgaApiV04, Parameters);
