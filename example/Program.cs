@@ -20,7 +20,7 @@ var rest = chipAt >= 0 ? args.Take(chipAt).Concat(args.Skip(chipAt + 2)).ToArray
 if (rest.Length < 5)
 {
     Console.WriteLine("usage: <AlgoSST25|AlgoSST25WF> <image file> <status register, hex> <regions: 0 or none> " +
-                      "<flow[:job[:erase choice]]>... [--chip <AlgoSST25|AlgoSST25WF>]");
+                      "<flow[:job[:erase choice[:image file]]]>... [--chip <AlgoSST25|AlgoSST25WF>]");
     return 2;
 }
 
@@ -42,10 +42,12 @@ try
     {
         var parts = spec.Split(':');
         var flow = Enum.Parse<ExecutionFlowType>(parts[0]);
-        var job = parts.Length > 1 ? (Enum) Enum.Parse(jobType, parts[1]) : null;
-        var erase = parts.Length > 2 && parts[2] != "none" ? (Enum) Enum.Parse(eraseType, parts[2]) : null;
+        Enum Choice(int field, Type type) =>
+            parts.Length > field && parts[field] is not ("" or "none") ? (Enum) Enum.Parse(type, parts[field]) : null;
+        var (job, erase) = (Choice(1, jobType), Choice(2, eraseType));
+        var jobImage = parts.Length > 3 ? File.ReadAllBytes(parts[3]) : image;
         Console.WriteLine($"== Job {spec}");
-        if (!runner.Run(flow, job, erase, regions, image))
+        if (!runner.Run(flow, job, erase, regions, jobImage))
         {
             return 1;
         }

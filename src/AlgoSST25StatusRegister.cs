@@ -65,9 +65,9 @@ namespace AlgoMctSST25
                     {
                         System.Console.WriteLine("---------------------------------------------Program and Verify Status Register---------------------------------------------");
 
-                        // Unlike the clear step, this write passes 50 as its preceding command and
-                        // no mask.
-                        var writeCmdParameter = new SQspiCommandParameters("Write Status Register", 0x01, 1, 1, 1, 1, 0, 0, 5, 50);
+                        // Like the clear step, this write passes 0x50 (EWSR) as its preceding command;
+                        // unlike it, no mask.
+                        var writeCmdParameter = new SQspiCommandParameters("Write Status Register", 0x01, 1, 1, 1, 1, 0, 0, 5, 0x50);
 
                         var res = _apiV04.WriteRegister(writeCmdParameter, StatusReg, 1);
 
