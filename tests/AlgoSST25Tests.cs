@@ -7,88 +7,41 @@ using ViperExceptions;
 
 namespace Tests
 {
-    public class AlgoSST25Tests
+    public class AlgoSST25Tests : DriverJobTests<JobProcess, JobBceProcess>
     {
-        private static readonly int[] Flash = {0};
-        private static readonly byte[] Image = Socket.Image(40000, 7);
-        private readonly Socket _socket = new Socket(new AlgoSST25());
-
-        private bool Run(ExecutionFlowType flow, JobProcess? job, JobBceProcess? erase, byte[] image = null, int[] regions = null) =>
-            _socket.Host.Run(flow, job, erase, regions ?? Flash, image ?? Image);
-
-        private void ProgramProtected()
+        public AlgoSST25Tests()
+            : base(() => new AlgoSST25(), new AlgoSST25WF(), 40000, ExecutionFlowType.Test,
+                (JobProcess.Program, JobProcess.Verify, JobBceProcess.ErasePlusProgram), ("0x8C", "0x01"), 0xAB, 0x0B)
         {
-            _socket.Host.SetConfigurable(Socket.StatusRegister, "0x8C");
-            Assert.True(Run(ExecutionFlowType.Test, JobProcess.Program, JobBceProcess.ErasePlusProgram));
         }
 
         [Fact]
         public void DescribesItself() =>
-            Assert.Equal("{\"id\":1,\"transformations\":{},\"memoryRegions\":{}}", _socket.Host.Driver.CollectDeviceInfo());
-
-        [Fact]
-        public void ValidateTakesOnlyTheMaskBits()
-        {
-            _socket.Host.SetConfigurable(Socket.StatusRegister, "0x01");
-            Assert.False(Run(ExecutionFlowType.Test, JobProcess.Program, JobBceProcess.ErasePlusProgram));
-            Assert.Equal(200, Assert.Single(_socket.Host.Errors).Code);
-            Assert.Empty(_socket.Chip.Commands);
-
-            _socket.Host.SetConfigurable(Socket.StatusRegister, "0x8C");
-            var errors = new System.Collections.ObjectModel.Collection<DriverValidationError>();
-            _socket.Host.Driver.Validate(ref errors);
-            Assert.Empty(errors);
-        }
-
-        [Fact]
-        public void ProgramLeavesTheImageAndTheStatusRegisterOnTheChip()
-        {
-            ProgramProtected();
-            ProgramProtected();
-
-            Assert.Equal(Image, _socket.Chip.Memory.Take(Image.Length));
-            Assert.All(_socket.Chip.Memory.Skip(Image.Length), b => Assert.Equal(0xFF, b));
-            Assert.Equal(0x8C, _socket.Chip.StatusRegister);
-            Assert.Contains(_socket.Chip.Commands, c => c.Opcode == 0x02);
-            Assert.Contains(_socket.Chip.Commands, c => c.Opcode == 0x0B);
-        }
-
-        [Fact]
-        public void VerifyComparesTheChipWithTheImage()
-        {
-            ProgramProtected();
-            Assert.True(Run(ExecutionFlowType.Test, JobProcess.Verify, null));
-
-            var changed = Image.ToArray();
-            changed[1000] ^= 1;
-            var e = Assert.Throws<ViperException>(() => Run(ExecutionFlowType.Test, JobProcess.Verify, null, changed));
-            Assert.Equal(ErrorCodes.SPI_VERIFY_FAILED, e.ErrorCode);
-            Assert.Contains("0x3E8", e.Message);
-        }
+            Assert.Equal("{\"id\":1,\"transformations\":{},\"memoryRegions\":{}}", Host.Driver.CollectDeviceInfo());
 
         [Fact]
         public void VerifyOnlyVerifiesTheStatusRegister()
         {
             ProgramProtected();
-            _socket.Host.SetConfigurable(Socket.StatusRegister, "0x80");
+            Host.SetConfigurable(StatusRegister, "0x80");
 
             var e = Assert.Throws<ViperException>(() => Run(ExecutionFlowType.Test, JobProcess.Verify, null));
             Assert.Equal(ErrorCodes.SPI_VERIFY_FAILED, e.ErrorCode);
-            Assert.Equal(0x8C, _socket.Chip.StatusRegister);
+            Assert.Equal(0x8C, Chip.StatusRegister);
         }
 
         [Fact]
         public void EraseClearsTheWholeChipIn4KSectors()
         {
-            _socket.Host.SetConfigurable(Socket.StatusRegister, "0");
+            Host.SetConfigurable(StatusRegister, "0");
             Assert.True(Run(ExecutionFlowType.Test, JobProcess.Program, null, new byte[65536]));
-            _socket.Chip.Commands.Clear();
+            Chip.Commands.Clear();
 
             Assert.True(Run(ExecutionFlowType.Test, JobProcess.Verify, JobBceProcess.EraseOnly, null, new int[0]));
 
-            Assert.All(_socket.Chip.Memory, b => Assert.Equal(0xFF, b));
+            Assert.All(Chip.Memory, b => Assert.Equal(0xFF, b));
             Assert.Equal(Enumerable.Range(0, 16).Select(i => (uint) i * 4096),
-                _socket.Chip.Commands.Where(c => c.Opcode == 0x20).Select(c => c.Address));
+                Chip.Commands.Where(c => c.Opcode == 0x20).Select(c => c.Address));
         }
 
         [Fact]
@@ -105,10 +58,10 @@ namespace Tests
         public void QuickCheckComparesTheCrcAndReadsTheStatusRegisterBack()
         {
             ProgramProtected();
-            _socket.Host.SetConfigurable(Socket.StatusRegister, "0");
+            Host.SetConfigurable(StatusRegister, "0");
 
             Assert.True(Run(ExecutionFlowType.QuickCheckOnly, null, null));
-            Assert.Equal((byte) 0x8C, _socket.Host.GetConfigurable(Socket.StatusRegister));
+            Assert.Equal((byte) 0x8C, Host.GetConfigurable(StatusRegister));
 
             var changed = Image.ToArray();
             changed[5] ^= 0x80;
@@ -131,21 +84,10 @@ namespace Tests
         [InlineData(JobProcess.Verify, null, "NonStandardId Verify StatusRegister")]
         [InlineData(null, null, "NonStandardId QuickCheck StatusRegister")]
         public void QueueFollowsTheJobAndEraseChoice(JobProcess? job, JobBceProcess? erase, string steps) =>
-            Assert.Equal(steps, _socket.Steps(job == null ? ExecutionFlowType.QuickCheckOnly : ExecutionFlowType.Test, job, erase, Flash));
+            Assert.Equal(steps, Steps(job == null ? ExecutionFlowType.QuickCheckOnly : ExecutionFlowType.Test, job, erase));
 
         [Fact]
-        public void IdCheckFailsOnAnotherChipAndOnNoReply()
-        {
-            var other = new Socket(new AlgoSST25(), new AlgoSST25WF());
-            other.Host.SetConfigurable(Socket.StatusRegister, "0");
-            var e = Assert.Throws<ViperException>(() =>
-                other.Host.Run(ExecutionFlowType.Test, JobProcess.Program, JobBceProcess.ErasePlusProgram, Flash, Image));
-            Assert.Equal(ErrorCodes.SPI_ID_ERROR, e.ErrorCode);
-            Assert.Contains("From Chip: 62 16", e.Message);
-            Assert.All(other.Chip.Memory, b => Assert.Equal(0xFF, b));
-
-            Assert.Equal(ErrorCodes.SPI_ID_ERROR,
-                Assert.Throws<ViperException>(() => _socket.Host.Driver.PreRegionOperations[0].Run()).ErrorCode);
-        }
+        public void IdCheckFailsWithNoReply() =>
+            Assert.Equal(ErrorCodes.SPI_ID_ERROR, Assert.Throws<ViperException>(() => Host.Driver.PreRegionOperations[0].Run()).ErrorCode);
     }
 }
