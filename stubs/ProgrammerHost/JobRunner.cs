@@ -126,12 +126,13 @@ namespace ProgrammerHost
             }
         }
 
-        private (object, PropertyInfo, ConfigurableAttribute) FindConfigurable(string label) =>
-            Driver.PreRegionOperations.Concat(Driver.PostRegionOperations)
+        private (object, PropertyInfo, ConfigurableAttribute) FindConfigurable(string label)
+        {
+            var found = Driver.PreRegionOperations.Concat(Driver.PostRegionOperations)
                 .SelectMany(operation => operation.GetType().GetProperties()
                     .Select(property => ((object) operation, property, property.GetCustomAttribute<ConfigurableAttribute>())))
-                .FirstOrDefault(found => found.Item3?.Label == label) is var found && found.Item3 != null
-                ? found
-                : throw new ArgumentException($"The driver has no setting \"{label}\"");
+                .FirstOrDefault(candidate => candidate.Item3?.Label == label);
+            return found.Item3 != null ? found : throw new ArgumentException($"The driver has no setting \"{label}\"");
+        }
     }
 }
