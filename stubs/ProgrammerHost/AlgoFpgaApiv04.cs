@@ -73,9 +73,13 @@ namespace AlgoApi
         public spiApiResponse WriteRegister(SQspiCommandParameters cmd, byte value, int length)
         {
             var res = Begin(cmd.Opcode, 0);
-            if (res.Fail || cmd.Opcode != 0x01)
+            if (res.Fail)
             {
-                return res.Fail ? res : Failed($"Command 0x{cmd.Opcode:X2} does not write a register");
+                return res;
+            }
+            if (cmd.Opcode != 0x01)
+            {
+                return Failed($"Command 0x{cmd.Opcode:X2} does not write a register");
             }
             if (WriteEnabled(cmd))
             {
