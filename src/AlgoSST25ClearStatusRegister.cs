@@ -65,13 +65,18 @@ namespace AlgoMctSST25
                     $@" Failed to write Status Register - Status: {res.ResponseValue:X}  ");
             }
 
-            // Reads the register back with 0x05. Any mismatch with the written value stops the job
-            // here, before the flash is touched.
+            // Reads the register back with 0x05. A failed read or a mismatch of the StatusRegisterMask bits
+            // with the written value stops the job here, before the flash is touched.
             var apiRes = _apiV04.ReadSpecialData(0x05, 1, 10);
+            if (apiRes.Fail)
+            {
+                throw new ViperException(ErrorCodes.SPI_RUNTIME_ERROR,
+                    $@" Failed to read Status Register - Status: {apiRes.ResponseValue:X}  ");
+            }
             Logger.Info(_apiV04.CreateStringFromBuffer("Status Register value from device: ", apiRes.ResponseData));
             
             // Only byte 0 of the response is compared, so the read must return at least one byte.
-            if (_clearValue != apiRes.ResponseData[0])
+            if (_clearValue != (apiRes.ResponseData[0] & _parms.StatusRegisterMask))
             {
                 throw new ViperException(ErrorCodes.SPI_RUNTIME_ERROR,
                     $@"Status Register - Bit:[7-0] - Expected:0x{_clearValue:X} - Actual:0x{apiRes.ResponseData[0]:X} ");

@@ -89,6 +89,11 @@ namespace AlgoMctSST25
                 case JobOperation.ReadRegister:
                     {
                         var apiRes = _apiV04.ReadSpecialData(0x05, 1, 10);
+                        if (apiRes.Fail)
+                        {
+                            throw new ViperException(ErrorCodes.SPI_RUNTIME_ERROR,
+                                $@" Failed to read Status Register - Status: {apiRes.ResponseValue:X}  ");
+                        }
 
                         System.Console.WriteLine("---------------------------------------------Read Status Register: {0}---------------------------------------------", apiRes.ResponseData);
 
@@ -103,13 +108,18 @@ namespace AlgoMctSST25
         }//End Algo Operation Run()
 
         /// <summary>
-        /// Compares the whole byte, including bits outside StatusRegisterMask.
+        /// Compares only the bits in StatusRegisterMask; busy, write-enable and the other bits are left out.
         /// </summary>
         private void VerifyStatusRegister()
         {
             var apiRes = _apiV04.ReadSpecialData(0x05, 1, 10);
+            if (apiRes.Fail)
+            {
+                throw new ViperException(ErrorCodes.SPI_RUNTIME_ERROR,
+                    $@" Failed to read Status Register - Status: {apiRes.ResponseValue:X}  ");
+            }
             
-            if (StatusReg != apiRes.ResponseData[0])
+            if (StatusReg != (apiRes.ResponseData[0] & _parms.StatusRegisterMask))
             {
                 throw new ViperException(ErrorCodes.SPI_VERIFY_FAILED,
                     $@"Status Register - Bit:[7-0] - Expected:0x{StatusReg:X} - Actual:0x{apiRes.ResponseData[0]:X} ");

@@ -91,6 +91,7 @@ namespace Tests
         public void VerifyComparesTheChipWithTheImage()
         {
             ProgramProtected();
+            Chip.StatusRegister |= 0x03; // busy and write-enable, outside the usable bits
             Assert.True(Run(_programFlow, _choices.Verify, null));
 
             var changed = Image.ToArray();

@@ -147,7 +147,7 @@ namespace AlgoMctSST25.AlgoSST25WF
         readCmdParams = new SQspiCommandParameters(
           "Fast-Read Dual Output",      // CommandName
           59,                           // CmdPhases                0x3B    Read command that can work on all SST25 Flash memory devices
-          1, 1, 2, 3,                   // CmdQuadCfg, DataQuadCfg, AddrQuadCfg, DataAddrQuadCfg
+          1, 2, 1, 3,                   // CmdQuadCfg, DataQuadCfg, AddrQuadCfg, DataAddrQuadCfg
           0, 8);                        //  = 3 send address, 0 data input phase, 8 dummy cycles
       }
       else

@@ -7,19 +7,22 @@ using System.Linq;
 
 namespace AlgoApi
 {
-    /// <summary>One SPI command: name, opcode, lines, address bytes, mode and dummy cycles, then the
-    /// status-read opcode, the write-enable command sent first, poll mask, poll match and timeout.</summary>
+    /// <summary>One SPI command: name, opcode, the lines of its command, data and address phases, address
+    /// bytes, mode and dummy cycles, then the status-read opcode, the write-enable command sent first,
+    /// poll mask, poll match and timeout.</summary>
     public class SQspiCommandParameters
     {
-        public SQspiCommandParameters(string name, byte opcode, int commandLines, int addressLines, int dataLines,
+        public SQspiCommandParameters(string name, byte opcode, int commandLines, int dataLines, int addressLines,
             int addressBytes, int mode, int dummyCycles, byte statusReadOpcode = 0, byte writeEnableCommand = 0,
             uint pollMask = 0, uint pollMatch = 0, uint timeout = 0)
         {
             Opcode = opcode;
+            Lines = (commandLines, dataLines, addressLines);
             WriteEnableCommand = writeEnableCommand;
         }
 
         public byte Opcode { get; }
+        public (int Command, int Data, int Address) Lines { get; }
         public byte WriteEnableCommand { get; }
     }
 
@@ -60,11 +63,15 @@ namespace AlgoApi
         public string CreateStringFromBuffer(string prefix, byte[] data) =>
             prefix + string.Join(" ", (data ?? Array.Empty<byte>()).Select(b => b.ToString("X2")));
 
-        /// <summary>Reads blocks times length bytes from address with the command's opcode.</summary>
+        /// <summary>Reads blocks times length bytes from address with the command's opcode. The chip takes
+        /// command and address on one line and sends the data of 0x3B on two, of the other reads on one; a
+        /// read set up on other lines gets no answer, and the idle lines read 0xFF.</summary>
         public spiApiResponse ReadDataFifo(SQspiCommandParameters cmd, uint address, uint blocks, uint length, out byte[] data)
         {
             var res = Read(cmd.Opcode, address, (int) (blocks * length));
-            data = res.ResponseData;
+            data = cmd.Lines == (1, cmd.Opcode == 0x3B ? 2 : 1, 1)
+                ? res.ResponseData
+                : Enumerable.Repeat((byte) 0xFF, res.ResponseData.Length).ToArray();
             return res;
         }
 
