@@ -246,11 +246,11 @@ namespace AlgoMctSST25.AlgoSST25WF
         Parameters.JobOperation = (job == (int)AlgoDioBase.FlowJob.Program) ? JobOperation.JN_JobWrite : JobOperation.JN_JobVerify;
 
         // pre-run operations
-        if (((IOperation)PreRegionOperations[0]).Enabled)
+        if (PreRegionOperations[0].Enabled)
         {
           // ID check is skipped only when the user disables it in the Program flow; Readback
           // always runs it.
-          operationQueue.Enqueue(new DriverOperation(DriverOperationType.Operation, (IOperation)PreRegionOperations[0], null));
+          operationQueue.Enqueue(new DriverOperation(DriverOperationType.Operation, PreRegionOperations[0], null));
         }
 
         // clear the status register when writing
@@ -258,7 +258,7 @@ namespace AlgoMctSST25.AlgoSST25WF
         {
           // Clearing the status register is done only for a write so that a verify-only run leaves
           // the device unchanged.
-          operationQueue.Enqueue(new DriverOperation(DriverOperationType.Operation, (IOperation)PreRegionOperations[1], null));
+          operationQueue.Enqueue(new DriverOperation(DriverOperationType.Operation, PreRegionOperations[1], null));
         }
         // Blank Check or Erase
         int eraseType = System.Convert.ToInt32(JobBceProcessEnum);
@@ -274,7 +274,7 @@ namespace AlgoMctSST25.AlgoSST25WF
             eraseType == (int)FlowJob.BCE_Retry)
         {
           // Erase is queued as a logical operation rather than as a region operation.
-          operationQueue.Enqueue(new DriverOperation(DriverOperationType.LogicalOperation, (IOperation)EraseOperation, null));
+          operationQueue.Enqueue(new DriverOperation(DriverOperationType.LogicalOperation, EraseOperation, null));
         }
         // Blank Check
         if (eraseType == (int)FlowJob.BCE ||
@@ -306,8 +306,8 @@ namespace AlgoMctSST25.AlgoSST25WF
         Parameters.JobOperation = JobOperation.JN_JobRead;
 
         // pre-run operations, need to be done all the time for now
-        Console.WriteLine(" READ Operation: Add Operation to the Queue: {0}", ((IOperation)PreRegionOperations[0]).Name);
-        operationQueue.Enqueue(new DriverOperation(DriverOperationType.Operation, (IOperation)PreRegionOperations[0], null));
+        Console.WriteLine(" READ Operation: Add Operation to the Queue: {0}", PreRegionOperations[0].Name);
+        operationQueue.Enqueue(new DriverOperation(DriverOperationType.Operation, PreRegionOperations[0], null));
 
         // Readback with a null or empty region list is an unrecoverable error rather than an empty
         // read.
@@ -322,10 +322,10 @@ namespace AlgoMctSST25.AlgoSST25WF
       }
 
       // need to run a 'PostRun' for status
-      Console.WriteLine(" ********** Add Operations to the Queue: {0}", ((IOperation)PostRegionOperations[0]).Name);
+      Console.WriteLine(" ********** Add Operations to the Queue: {0}", PostRegionOperations[0].Name);
       // The status read is appended in every flow, including when type is neither Program nor
       // Readback.
-      operationQueue.Enqueue(new DriverOperation(DriverOperationType.Operation, (IOperation)PostRegionOperations[0], null));
+      operationQueue.Enqueue(new DriverOperation(DriverOperationType.Operation, PostRegionOperations[0], null));
       
       return operationQueue;
     }
