@@ -58,10 +58,10 @@ namespace AlgoMctSST25
                 //SpiCmdSectorErase = 0x20,
                 var spiCmdParameters = new SQspiCommandParameters("Erase Command - 4K", 0x20, 1, 1, 1,3,0,0,5,0x06,0xfe);
 
-                for (uint bptr = 0; bptr < numPages / 16; bptr += 16)
+                for (uint sector = 0; sector < numPages / 16; sector += 16)
                 {
                     //absolute address for sector!
-                    var addr = bptr * 4096;
+                    var addr = sector * 4096;
                     _apiV04.EraseDevice(spiCmdParameters, 16, 4096, addr, 4096);
                     // Each sector must report completion within 20000 ms, otherwise the failing
                     // address is reported.

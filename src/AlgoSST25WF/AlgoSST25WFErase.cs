@@ -77,11 +77,10 @@ namespace AlgoMctSST25.AlgoSST25WF
 
         // Loop limit is NumUserPages / 16 while stepping by 16; with 256 pages the bound is 16, so
         // it runs once at address 0 and erases 16 sectors of 4096 bytes = 64KB.
-        for (uint nPage = 0; nPage < _parms.NumUserPages / 16; nPage += 16)
+        for (uint sector = 0; sector < _parms.NumUserPages / 16; sector += 16)
         {
-          // nPage is multiplied by 4096 here, so the address is built from nPage times the sector
-          // size.
-          uint sectorEraseAddress = nPage * 4096;
+          // The address is built from the sector index times the sector size.
+          uint sectorEraseAddress = sector * 4096;
 
           _apiV04.EraseDevice(sectorErase,            // Flash Erase command structure
             16,                                       // Sectors to be erased per command cycle
@@ -122,10 +121,10 @@ namespace AlgoMctSST25.AlgoSST25WF
 
         // The bound is the number of 64KB blocks (pages / 256); for devices over 2048 pages each
         // call erases 16 blocks (1MB).
-        for (uint nPage = 0; nPage < _parms.NumUserPages / 256; nPage += eraseCountPerCall)
+        for (uint block = 0; block < _parms.NumUserPages / 256; block += eraseCountPerCall)
         {
           // Block address = block index * 65536, e.g. index 16 gives 0x100000.
-          uint blockEraseAddress = nPage * 65536;
+          uint blockEraseAddress = block * 65536;
 
           // perform the erase on the 64k blocks
           _apiV04.EraseDevice(blockErase64k, eraseCountPerCall, 65536, blockEraseAddress, 65536);
