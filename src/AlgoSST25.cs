@@ -136,8 +136,7 @@ namespace AlgoMctSST25
             var id = 1;
             var transformations = new { };
             var memoryRegions = new { };
-            var json = JsonConvert.SerializeObject(new { id, transformations, memoryRegions });
-            return json;
+            return JsonConvert.SerializeObject(new { id, transformations, memoryRegions });
         }
 
         /// <summary>

@@ -52,7 +52,7 @@ namespace AlgoMctSST25
             // state.
             _apiV04.ResetCommandInterface();
 
-            var chipIdLength = (uint) _parms.ChipId.Length;
+            var chipIdLength = _parms.ChipId.Length;
 
             // An empty ChipId would make any device response impossible to match, so it is
             // rejected before touching the device.

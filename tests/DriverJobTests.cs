@@ -43,7 +43,7 @@ namespace Tests
         }
 
         protected bool Run(ExecutionFlowType flow, TJob? job, TErase? erase, byte[] image = null, int[] regions = null) =>
-            Host.Run(flow, (Enum) (object) job, (Enum) (object) erase, regions ?? Flash, image ?? Image);
+            Host.Run(flow, (Enum) job, (Enum) erase, regions ?? Flash, image ?? Image);
 
         /// <summary>A Program job that erases first and leaves the chip protected.</summary>
         protected void ProgramProtected()
@@ -55,8 +55,8 @@ namespace Tests
         /// <summary>The queue that the driver builds, one word a step: its operation or its type.</summary>
         protected string Steps(ExecutionFlowType flow, TJob? job, TErase? erase)
         {
-            Host.Driver.JobProcessEnum = (Enum) (object) job;
-            Host.Driver.JobBceProcessEnum = (Enum) (object) erase;
+            Host.Driver.JobProcessEnum = (Enum) job;
+            Host.Driver.JobBceProcessEnum = (Enum) erase;
             return string.Join(" ", ((IDriverOperationQueue) Host.Driver).ConstructOperationQueue(flow, Flash)
                 .Select(step => step.Operation?.GetType().Name.Replace("AlgoSST25", "") ?? step.Type.ToString()));
         }

@@ -130,7 +130,7 @@ namespace ProgrammerHost
         {
             var found = Driver.PreRegionOperations.Concat(Driver.PostRegionOperations)
                 .SelectMany(operation => operation.GetType().GetProperties()
-                    .Select(property => ((object) operation, property, property.GetCustomAttribute<ConfigurableAttribute>())))
+                    .Select(property => (operation, property, property.GetCustomAttribute<ConfigurableAttribute>())))
                 .FirstOrDefault(candidate => candidate.Item3?.Label == label);
             return found.Item3 != null ? found : throw new ArgumentException($"The driver has no setting \"{label}\"");
         }
