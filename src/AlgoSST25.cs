@@ -178,7 +178,6 @@ namespace AlgoMctSST25
                 if (jobBce == (int) JobBceProcess.ErasePlusTest || jobBce == (int) JobBceProcess.ErasePlusProgram ||
                     jobBce == (int) JobBceProcess.EraseOnly)
                 {
-                    // The protection check runs only for jobs that program or verify afterwards.
                     retVal.Enqueue(new DriverOperation(DriverOperationType.EraseMethod, EraseOperation));
                 }
                 // Add the Protection check for jobs that include either a program or verify
