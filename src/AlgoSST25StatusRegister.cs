@@ -88,12 +88,7 @@ namespace AlgoMctSST25
                     }
                 case JobOperation.ReadRegister:
                     {
-                        var apiRes = _apiV04.ReadSpecialData(0x05, 1, 10);
-                        if (apiRes.Fail)
-                        {
-                            throw new ViperException(ErrorCodes.SPI_RUNTIME_ERROR,
-                                $@" Failed to read Status Register - Status: {apiRes.ResponseValue:X}  ");
-                        }
+                        var apiRes = ReadStatusRegister();
 
                         System.Console.WriteLine("---------------------------------------------Read Status Register: {0}---------------------------------------------", apiRes.ResponseData);
 
@@ -108,9 +103,9 @@ namespace AlgoMctSST25
         }//End Algo Operation Run()
 
         /// <summary>
-        /// Compares only the bits in StatusRegisterMask; busy, write-enable and the other bits are left out.
+        /// Reads the status register with 0x05; a failed read throws SPI_RUNTIME_ERROR.
         /// </summary>
-        private void VerifyStatusRegister()
+        private spiApiResponse ReadStatusRegister()
         {
             var apiRes = _apiV04.ReadSpecialData(0x05, 1, 10);
             if (apiRes.Fail)
@@ -118,6 +113,15 @@ namespace AlgoMctSST25
                 throw new ViperException(ErrorCodes.SPI_RUNTIME_ERROR,
                     $@" Failed to read Status Register - Status: {apiRes.ResponseValue:X}  ");
             }
+            return apiRes;
+        }
+
+        /// <summary>
+        /// Compares only the bits in StatusRegisterMask; busy, write-enable and the other bits are left out.
+        /// </summary>
+        private void VerifyStatusRegister()
+        {
+            var apiRes = ReadStatusRegister();
             
             if (StatusReg != (apiRes.ResponseData[0] & _parms.StatusRegisterMask))
             {
