@@ -67,12 +67,7 @@ namespace AlgoMctSST25
 
             // Reads the register back with 0x05. A failed read or a mismatch of the StatusRegisterMask bits
             // with the written value stops the job here, before the flash is touched.
-            var apiRes = _apiV04.ReadSpecialData(0x05, 1, 10);
-            if (apiRes.Fail)
-            {
-                throw new ViperException(ErrorCodes.SPI_RUNTIME_ERROR,
-                    $@" Failed to read Status Register - Status: {apiRes.ResponseValue:X}  ");
-            }
+            var apiRes = AlgoSST25StatusRegister.ReadStatusRegister(_apiV04);
             Logger.Info(_apiV04.CreateStringFromBuffer("Status Register value from device: ", apiRes.ResponseData));
             
             // Only byte 0 of the response is compared, so the read must return at least one byte.

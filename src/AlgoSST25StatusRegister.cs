@@ -88,7 +88,7 @@ namespace AlgoMctSST25
                     }
                 case JobOperation.ReadRegister:
                     {
-                        var apiRes = ReadStatusRegister();
+                        var apiRes = ReadStatusRegister(_apiV04);
 
                         System.Console.WriteLine("---------------------------------------------Read Status Register: {0}---------------------------------------------", apiRes.ResponseData);
 
@@ -105,9 +105,9 @@ namespace AlgoMctSST25
         /// <summary>
         /// Reads the status register with 0x05; a failed read throws SPI_RUNTIME_ERROR.
         /// </summary>
-        private spiApiResponse ReadStatusRegister()
+        internal static spiApiResponse ReadStatusRegister(AlgoFpgaApiv04 apiV04)
         {
-            var apiRes = _apiV04.ReadSpecialData(0x05, 1, 10);
+            var apiRes = apiV04.ReadSpecialData(0x05, 1, 10);
             if (apiRes.Fail)
             {
                 throw new ViperException(ErrorCodes.SPI_RUNTIME_ERROR,
@@ -121,7 +121,7 @@ namespace AlgoMctSST25
         /// </summary>
         private void VerifyStatusRegister()
         {
-            var apiRes = ReadStatusRegister();
+            var apiRes = ReadStatusRegister(_apiV04);
             
             if (StatusReg != (apiRes.ResponseData[0] & _parms.StatusRegisterMask))
             {
